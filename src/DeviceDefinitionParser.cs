@@ -1,0 +1,158 @@
+using TELVEVIO.SWS.CIPFactory;
+using TELVEVIO.SWS.Device.Core;
+using TELVEVIO.SWS.Device.Core.Enum;
+using TELVEVIO.SWS.Device.DataManager.RelayDefinitions;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Xml.Linq;
+using System.Xml.Serialization;
+using System.Xml.XPath;
+
+namespace TELVEVIO.SWS.Device.DataManager
+{
+    public class DeviceDefinitionParser
+    {
+        #region Private Fileds
+
+        private const string AvailableRelaysXPath = "./AvailableRelays";
+        private static AvailableRelays _availableRelays;
+
+        #endregion
+
+        #region Properties
+
+        /// <summary>
+        /// Loaded once from the XML file on first access and cached for the life of the process;
+        /// not guarded against concurrent first calls.
+        /// </summary>
+        public static AvailableRelays AvailableRelays
+        {
+            get
+            {
+                if (_availableRelays == null)
+                {
+                    var element = XElement.Load(DeviceMetaData.PsXmlPath);
+
+                    var avaialbeRelaysEle = element.XPathSelectElement(AvailableRelaysXPath).ToString();
+
+                    // The element text is re-encoded with the system default code page before
+                    // deserialization.
+                    using (var ms = new MemoryStream(Encoding.Default.GetBytes(avaialbeRelaysEle)))
+                    {
+                        using (var rs = System.Xml.XmlReader.Create(ms))
+                        {
+                            var xs = new XmlSerializer(typeof(AvailableRelays));
+                            _availableRelays = (AvailableRelays)xs.Deserialize(rs);
+                        }
+                    }
+                }
+
+                return _availableRelays;
+            }
+        }
+        #endregion
+
+
+        #region Public
+
+        /// <summary>
+        /// Unknown and HMI devices get a localized placeholder text; otherwise the relay definition
+        /// is tried first, then the devices listed under each relay for the connection, and an
+        /// empty string if nothing matches.
+        /// </summary>
+        public static string GetCatalogNum(DeviceType deviceId, ConnectionAttr connection)
+        {
+            if (deviceId == DeviceType.UnknownDevice || deviceId == DeviceType.HmiDevice)
+            {
+                return CommRes.ResourceManager.GetString(UnknownDeviceEnum.UnknownDevice.ToString());
+            }
+
+            var model = GetRelayDefinition(deviceId, connection);
+            if (model != null)
+            {
+                return model.CatalogNum;
+            }
+
+            foreach (var conInfo in AvailableRelays.Connection)
+            {
+                // Connections and ids are matched by comparing the numeric enum value as a string.
+                if (!conInfo.Value.Equals(((int)connection).ToString()))
+                {
+                    continue;
+                }
+
+                foreach (var relayInfo in conInfo.RelayDefinitions)
+                {
+                    if (relayInfo.Devices == null || relayInfo.Devices.Count <= 0)
+                    {
+                        continue;
+                    }
+
+                    foreach (var device in relayInfo.Devices)
+                    {
+                        if (device.DeviceID.Equals(((int)deviceId).ToString()))
+                        {
+                            return device.CatalogNum;
+                        }
+                    }
+                }
+            }
+
+            return string.Empty;
+        }
+
+        public static RelayDefinition GetRelayDefinition(DeviceType relayId, ConnectionAttr connection)
+        {
+            // First() throws when no connection entry matches; a matching connection without the
+            // relay id yields null.
+            return (from conInfo in AvailableRelays.Connection
+                    where conInfo.Value.Equals(((int)connection).ToString())
+                    select conInfo.RelayDefinitions
+                    into relays
+                    select relays.FirstOrDefault(f => f.DeviceID.Equals(((int)relayId).ToString())))
+                .First();
+        }
+
+        /// <summary>
+        /// True only if the relay id has a definition under the given connection.
+        /// </summary>
+        public static bool VerifyRelayId(DeviceType relayId, ConnectionAttr connection)
+        {
+            return GetRelayDefinition(relayId, connection) != null;
+        }
+
+        /// <summary>
+        /// Determines whether the specified device can be added to the specified relay.
+        /// </summary>
+        /// <param name="relayId">The relay id.</param>
+        /// <param name="deviceId">The device id.</param>
+        /// <param name="connection">The connection.</param>
+        /// <returns>
+        ///   <c>true</c> if the device can be added to the relay; otherwise, <c>false</c>.
+        /// </returns>
+        public static bool CanAddDeviceToRelay(DeviceType relayId, DeviceType deviceId, ConnectionAttr connection)
+        {
+            var model = GetRelayDefinition(relayId, connection);
+            if (model == null)
+            {
+                return false;
+            }
+
+            if (model.Devices == null || model.Devices.Count == 0)
+            {
+                return false;
+            }
+
+            // NoDevice is allowed only on relays that accept some device, since the earlier checks
+            // return false otherwise.
+            if (deviceId == DeviceType.NoDevice)
+            {
+                return true;
+            }
+
+            return model.Devices.Select(d => d.DeviceID).ToList().Contains(((int)deviceId).ToString());
+        }
+        #endregion
+    }
+}
