@@ -80,7 +80,7 @@ namespace TELVEVIO.SWS.Device.DataManager.Simulator
 		{
 			// The device data is first pushed into its CIP objects so the file reflects current
 			// values.
-			Helper.SaveToCipObject(this.DeviceDataInstance);
+			Helper.SaveToCipObject(this.DeviceDataInstance).CopyTo(this.DeviceDataInstance.DeviceConfiguration.GetConfigObject("00040065"));
 			// An existing session file is deleted first, so this is a full replace; duplicate-key
 			// checks then apply only within this one write.
 			DeviceConfigXmlPersist deviceConfigXmlPersist = new 
