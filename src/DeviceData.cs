@@ -1470,7 +1470,7 @@ namespace TELVEVIO.SWS.Device.DataManager
             }
 
             int relaySlot, glSlot;
-            Helper.GetRelaySlotGlSlotByGlIndex(guardLinkIndex, out relaySlot, out glSlot);
+            Helper.GetRelaySlotGlSlotByGlIndex(guardLinkIndex - 1, out relaySlot, out glSlot);
 
             // If relayIndex/guardLinkIndex is not found
             if (!Relays.ContainsKey(relaySlot))
