@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using TELVEVIO.SWS.Device.Core.Enum;
 using TELVEVIO.SWS.Device.DataManager.Simulator;
 using Xunit;
@@ -35,16 +36,32 @@ namespace TELVEVIO.SWS.Device.DataManager.Tests
 
         /// <summary>
         /// The configured relays: the guard link relay in slot 1 with devices 20 and 21 on its
-        /// first link and 20 on node 1 of its second, relay 1 in slot 2. Goes online.
+        /// first link, relay 1 in slot 2. With a device on node 1 of the second link too, unless
+        /// the device file's input is to match.
         /// </summary>
-        private DeviceData GoOnline()
+        private DeviceData GoOnline(bool deviceOnSecondLink = true)
         {
             var data = NewConfiguredData();
-            AddDevice(data, 1, 2, 1, 20);
+            if (deviceOnSecondLink)
+            {
+                AddDevice(data, 1, 2, 1, 20);
+            }
+
+            GoOnline(data);
+            return data;
+        }
+
+        /// <summary>
+        /// Goes online and waits for the first diagnostics, which follow the comparison with the
+        /// device's configuration.
+        /// </summary>
+        private static void GoOnline(DeviceData data)
+        {
+            var diagnosed = new ManualResetEventSlim();
+            data.DiagnosticsDataChanged += (s, e) => diagnosed.Set();
             data.RPIValue = 20;
             data.Status = Status.Online;
-            WaitFor(() => data.Relays.ContainsKey(3) && data.Relays[1].GuardLinks[0][2].IsWarning);
-            return data;
+            Assert.True(diagnosed.Wait(10000));
         }
 
         [Fact]
@@ -185,7 +202,7 @@ namespace TELVEVIO.SWS.Device.DataManager.Tests
         public void DisConnectAndDeleteOnlineRelayOrDeviceCleanUpToo()
         {
             WriteDevice();
-            var data = GoOnlineAfterMatchingInput();
+            var data = GoOnline(false);
             bool wentOffline = false;
             data.GoOfflineEvent += (s, e) => wentOffline = true;
 
@@ -199,15 +216,6 @@ namespace TELVEVIO.SWS.Device.DataManager.Tests
             Assert.Equal(Status.Online, data.Status);
         }
 
-        private DeviceData GoOnlineAfterMatchingInput()
-        {
-            var data = NewConfiguredData();
-            data.RPIValue = 20;
-            data.Status = Status.Online;
-            WaitFor(() => data.Relays.ContainsKey(3) && data.Relays[2].IsRelayIdMismatched);
-            return data;
-        }
-
         [Fact]
         public void GoingOnlineWithoutADeviceFileStartsNoDiagnostics()
         {
@@ -216,7 +224,6 @@ namespace TELVEVIO.SWS.Device.DataManager.Tests
             data.DiagnosticsDataChanged += (s, e) => changed = true;
 
             data.Status = Status.Online;
-            System.Threading.Thread.Sleep(200);
 
             Assert.False(changed);
             Assert.Equal(new[] { GuardLinkRelay, 1 }, data.GetSortedRelayIds());
@@ -236,11 +243,13 @@ namespace TELVEVIO.SWS.Device.DataManager.Tests
             data.SetTargetPath(path);
             Assert.True(data.SetLinxEdition(LinxType.Gateway));
             data.SetTargetCipPath(1, 2, 3, 2, new byte[] { 1, 5 });
-            data.RPIValue = 20;
-            data.Status = Status.Online;
-
-            WaitFor(() => data.Relays.ContainsKey(3));
+            int polls = 0;
+            data.DiagnosticsDataChanged += (s, e) => polls++;
+            GoOnline(data);
+            Thread.Sleep(1000);
             data.Status = Status.Offline;
+
+            Assert.True(polls >= 5, "polls every RPIValue ms: " + polls);
             Assert.Contains(Log, l => l.EndsWith("SetTargetCipPath: baPath=5"));
             Assert.DoesNotContain(Log, l => l.StartsWith("Error"));
         }

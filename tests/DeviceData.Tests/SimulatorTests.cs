@@ -24,6 +24,7 @@ namespace TELVEVIO.SWS.Device.DataManager.Tests
             Assert.Equal("0x0004", configuration.Attribute("ClassCode").Value);
             Assert.Equal("0x0065", configuration.Attribute("InstanceId").Value);
             Assert.Equal("2", configuration.Attribute("MajorRev").Value);
+            Assert.Equal("0", configuration.Attribute("MinorRev").Value);
             var deviceIds = configuration.Element("InstanceAttributes").Element("DeviceId");
             Assert.Equal(390, deviceIds.Elements("Item").Count());
             Assert.Equal("2", deviceIds.Elements("Item").Single(i => i.Attribute("Index").Value == "3").Value);
