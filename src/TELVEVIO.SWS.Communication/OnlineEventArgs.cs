@@ -35,13 +35,10 @@ namespace TELVEVIO.SWS.Communication
         public IConfigObject DiagnosticConfigObject { get; private set; }
     }
 
+    /// <summary>
+    /// Raised on connecting and disconnecting.
+    /// </summary>
     public class OnlineChangeEventArgs : EventArgs
     {
-        public OnlineChangeEventArgs(bool isOnline)
-        {
-            IsOnline = isOnline;
-        }
-
-        public bool IsOnline { get; private set; }
     }
 }

@@ -234,7 +234,7 @@ namespace TELVEVIO.SWS.Communication
         {
             if (IsOnlineChanged != null)
             {
-                IsOnlineChanged(this, new OnlineChangeEventArgs(IsOnline));
+                IsOnlineChanged(this, new OnlineChangeEventArgs());
             }
         }
 

@@ -35,6 +35,17 @@ namespace TELVEVIO.SWS.Device.DataManager.Tests
         }
 
         /// <summary>
+        /// Moves the device file from the simulator's session file to the path returned.
+        /// </summary>
+        private static string MoveDeviceFile()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "device.xml");
+            File.Copy(DeviceSimulator.SessionFilePath, path, true);
+            File.Delete(DeviceSimulator.SessionFilePath);
+            return path;
+        }
+
+        /// <summary>
         /// The configured relays: the guard link relay in slot 1 with devices 20 and 21 on its
         /// first link, relay 1 in slot 2. With a device on node 1 of the second link too, unless
         /// the device file's input is to match.
@@ -68,9 +79,7 @@ namespace TELVEVIO.SWS.Device.DataManager.Tests
         public void UploadReadsTheDeviceConfiguration()
         {
             WriteDevice();
-            string path = Path.Combine(Path.GetTempPath(), "device-upload.xml");
-            File.Copy(DeviceSimulator.SessionFilePath, path, true);
-            File.Delete(DeviceSimulator.SessionFilePath);
+            string path = MoveDeviceFile();
             var data = NewData();
             bool changed = false;
             data.DataChanged += (s, e) => changed = true;
@@ -235,9 +244,7 @@ namespace TELVEVIO.SWS.Device.DataManager.Tests
         public void SessionSettingsReachTheSession()
         {
             WriteDevice();
-            string path = Path.Combine(Path.GetTempPath(), "device-target.xml");
-            File.Copy(DeviceSimulator.SessionFilePath, path, true);
-            File.Delete(DeviceSimulator.SessionFilePath);
+            string path = MoveDeviceFile();
             var data = NewConfiguredData();
 
             data.SetTargetPath(path);
