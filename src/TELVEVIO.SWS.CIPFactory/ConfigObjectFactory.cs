@@ -3,6 +3,7 @@ using System.Linq;
 using TELVEVIO.SWS.Device.Core.Def;
 using TELVEVIO.SWS.Device.Core.Enum;
 using TELVEVIO.SWS.Device.Core.Interface.CIPDef;
+using TELVEVIO.SWS.Device.Core.Utilities;
 
 namespace TELVEVIO.SWS.CIPFactory
 {
@@ -22,7 +23,7 @@ namespace TELVEVIO.SWS.CIPFactory
         /// <summary>
         /// The configuration, then the input objects without and with a guard link connection.
         /// </summary>
-        private static readonly ushort[] InstanceIds = { 0x65, 0x64, 0x68 };
+        private static readonly string[] Keys = { "00040065", "00040064", "00040068" };
 
         #endregion
 
@@ -44,7 +45,7 @@ namespace TELVEVIO.SWS.CIPFactory
                 case "00040064":
                 case "00040068":
                     // The input words of the 12 guard links, as InputData reads them.
-                    configObject = new CIPObject(AssemblyClassCode, key == "00040064" ? (ushort)0x64 : (ushort)0x68, new CIPAttribute(DataAttributeId, "Data", new CIPArrayType("UDINT", 4, GuardLinkCount * InputData.TagCount)));
+                    configObject = new CIPObject(AssemblyClassCode, ConvertUtil.StringToUshort("0x" + key.Substring(4)), new CIPAttribute(DataAttributeId, "Data", new CIPArrayType("UDINT", 4, GuardLinkCount * InputData.TagCount)));
                     break;
                 default:
                     return null;
@@ -59,7 +60,7 @@ namespace TELVEVIO.SWS.CIPFactory
         /// </summary>
         public IEnumerable<IConfigObject> CreateConfigObjectByRevision(Series revision)
         {
-            return InstanceIds.Select(id => CreateConfigObject(string.Format("{0:X4}{1:X4}", AssemblyClassCode, id), revision)).ToList();
+            return Keys.Select(key => CreateConfigObject(key, revision)).ToList();
         }
 
         #endregion
