@@ -10,7 +10,7 @@ using TELVEVIO.SWS.Device.DataManager.Simulator;
 namespace TELVEVIO.SWS.Communication
 {
     /// <summary>
-    /// Session with the device. The Linx driver that reaches a relay over the network is not on
+    /// Session with the device. The driver that reaches a relay over the network is not on
     /// these machines, so the device is a device file read with DeviceConfigXmlPersist: the target
     /// path, else the simulator's session file. LinxEdition and the CIP path are kept for that
     /// driver.

@@ -48,7 +48,7 @@ namespace TELVEVIO.SWS.Device.Core.Enum
     }
 
     /// <summary>
-    /// Edition of the Linx driver that reaches the device.
+    /// Edition of the network driver that reaches the device.
     /// </summary>
     public enum LinxType
     {
