@@ -362,7 +362,7 @@ namespace TELVEVIO.SWS.Device.DataManager
                 foreach (KeyValuePair<int, Relay> relay in Relays)
                 {
                     if (relay.Value.RelayId == DeviceType.GUARD_LINK_INTERFACE &&
-                        !relay.Value.IsRelayIdMismatched)
+                        !relay.Value.IsRelayIdMismatched && diagnosticRelays.ContainsKey(relay.Key))
                     {
                         foreach (var guardlink in relay.Value.GuardLinks)
                         {
@@ -658,7 +658,7 @@ namespace TELVEVIO.SWS.Device.DataManager
                 // flagged because CompareDevices is skipped for mismatched relays.
                 SetAllDevicesWarning(relay.Value);
             }
-            changedSinceLastTime = relay.Value.IsRelayIdMismatched ? false : true;
+            changedSinceLastTime |= !relay.Value.IsRelayIdMismatched;
             relay.Value.IsRelayIdMismatched = true;
             return relay.Value.IsRelayIdMismatched;
         }
@@ -1920,7 +1920,7 @@ namespace TELVEVIO.SWS.Device.DataManager
             Dictionary<int, DeviceInfo> devices = relay.GuardLinks[glKey];
             DeviceInfo obj = devices[deviceIndex];
             // An existing device at the target node is overwritten, not swapped. The source node
-            // is removed after the copy.
+            // is removed after the copy, unless it is the target.
             if (devices.ContainsKey(targetIndex))
             {
                 devices[targetIndex] = obj;
@@ -1929,7 +1929,8 @@ namespace TELVEVIO.SWS.Device.DataManager
             {
                 devices.Add(targetIndex, obj);
             }
-            devices.Remove(deviceIndex);
+            if (targetIndex != deviceIndex)
+                devices.Remove(deviceIndex);
         }
 
         /// <summary>
@@ -1944,9 +1945,10 @@ namespace TELVEVIO.SWS.Device.DataManager
 
             Relay relay = Relays[relayIndex];
             // The relay is stored at the target before the source key is removed, so the object is
-            // never unreferenced in between.
+            // never unreferenced in between. A relay moved to its own slot stays.
             Relays[targetIndex] = relay;
-            Relays.Remove(relayIndex);
+            if (targetIndex != relayIndex)
+                Relays.Remove(relayIndex);
         }
 
         /// <summary>

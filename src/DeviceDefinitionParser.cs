@@ -36,9 +36,9 @@ namespace TELVEVIO.SWS.Device.DataManager
 
                     var avaialbeRelaysEle = element.XPathSelectElement(AvailableRelaysXPath).ToString();
 
-                    // The element text is re-encoded with the system default code page before
-                    // deserialization.
-                    using (var ms = new MemoryStream(Encoding.Default.GetBytes(avaialbeRelaysEle)))
+                    // The element text is encoded as UTF-8, which the reader assumes without an XML
+                    // declaration.
+                    using (var ms = new MemoryStream(Encoding.UTF8.GetBytes(avaialbeRelaysEle)))
                     {
                         using (var rs = System.Xml.XmlReader.Create(ms))
                         {
@@ -104,14 +104,13 @@ namespace TELVEVIO.SWS.Device.DataManager
 
         public static RelayDefinition GetRelayDefinition(DeviceType relayId, ConnectionAttr connection)
         {
-            // First() throws when no connection entry matches; a matching connection without the
-            // relay id yields null.
+            // Null when no connection entry matches or the matching connection lacks the relay id.
             return (from conInfo in AvailableRelays.Connection
                     where conInfo.Value.Equals(((int)connection).ToString())
                     select conInfo.RelayDefinitions
                     into relays
                     select relays.FirstOrDefault(f => f.DeviceID.Equals(((int)relayId).ToString())))
-                .First();
+                .FirstOrDefault();
         }
 
         /// <summary>

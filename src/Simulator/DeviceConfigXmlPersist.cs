@@ -364,10 +364,9 @@ namespace TELVEVIO.SWS.Device.DataManager.Simulator
 			foreach (ICIPIdentifiable item in list)
 			{
 				this.AddChildElement(parentElement, item.Name, 0, item.DataType);
-				// Element(name) returns the first child with that name. If two items share a Name,
-				// both sets of ID and buffer values land on the first element, and the later
-				// values win.
-				XElement itemElement = parentElement.Element(item.Name);
+				// The element just added is the last child with that name, also when two items share
+				// a Name.
+				XElement itemElement = parentElement.Elements(item.Name).LastOrDefault();
 				if (itemElement != null)
 				{
 					itemElement.SetAttributeValue(IDAttribute, item.Id);

@@ -102,6 +102,9 @@ namespace TELVEVIO.SWS.Device.DataManager.Tests
 
             data.ChangeSlot(2, 0, 0, 4);
             data.ChangeSlot(1, 1, 1, 5);
+            // Its own slot or node is offered too; moving there keeps the relay or device.
+            data.ChangeSlot(4, 0, 0, 4);
+            data.ChangeSlot(1, 1, 5, 5);
 
             Assert.Equal(new[] { 1, 4 }, data.Relays.Keys.OrderBy(k => k));
             Assert.Equal(new[] { 2, 3, 5, 6 }, data.GetAvailableSlots(0));
@@ -137,6 +140,7 @@ namespace TELVEVIO.SWS.Device.DataManager.Tests
             Assert.Equal("Unknown Device", data.GetCatalogNum(DeviceType.HmiDevice));
             Assert.Equal(string.Empty, data.GetCatalogNum((DeviceType)99));
             Assert.Equal(string.Empty, data.GetCatalogNum(DeviceType.GUARD_LINK_INTERFACE, ConnectionAttr.NONE));
+            Assert.Equal(string.Empty, data.GetCatalogNum(DeviceType.GUARD_LINK_INTERFACE, (ConnectionAttr)2));
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -146,6 +147,44 @@ namespace TELVEVIO.SWS.Device.DataManager.Tests
             Assert.False(data.Relays[1].GuardLinks[0][1].IsWarning);
             data.GetMismatch(1, 1, 1, out isIdMismatched, out catalog);
             Assert.False(isIdMismatched);
+            data.Status = Status.Offline;
+        }
+
+        [Fact]
+        public void TheComparisonAloneRaisesDiagnosticsDataChangedForAMismatchedRelay()
+        {
+            var device = NewConfiguredData();
+            AddRelay(device, 2, 2);
+            device.Simulator.WriteToSimulator();
+            var data = NewConfiguredData();
+            data.DiagnosticsDataChanged += (s, e) => { lock (Log) Log.Add("DiagnosticsDataChanged"); };
+
+            GoOnline(data);
+            data.Status = Status.Offline;
+
+            // The first packet is the device's configuration; the second, its input, raises the
+            // event whatever changed.
+            Predicate<string> isPacket = l => l.EndsWith("OnlineSession_DiagnosticDataChanged is called");
+            int inputPacket = Log.FindIndex(Log.FindIndex(isPacket) + 1, isPacket);
+            Assert.Contains("DiagnosticsDataChanged", Log.Take(inputPacket));
+        }
+
+        [Fact]
+        public void AConfiguredGuardLinkRelayMissingOnTheDeviceStillLetsTheDeviceOnlyRelaysIn()
+        {
+            var device = NewData();
+            AddRelay(device, 1, 1);
+            AddRelay(device, 2, 2);
+            AddRelay(device, 3, 3);
+            device.Simulator.WriteToSimulator();
+            var data = NewData();
+            AddRelay(data, 1, 1);
+            AddRelay(data, 4, GuardLinkRelay);
+
+            GoOnline(data);
+
+            Assert.True(data.Relays[4].IsRelayIdMismatched);
+            Assert.True(data.Relays[3].IsAddedFromMachine);
             data.Status = Status.Offline;
         }
 

@@ -1,6 +1,9 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
+using TELVEVIO.SWS.CIPFactory;
+using TELVEVIO.SWS.Device.Configurations;
 using TELVEVIO.SWS.Device.DataManager.Simulator;
 using Xunit;
 
@@ -35,6 +38,24 @@ namespace TELVEVIO.SWS.Device.DataManager.Tests
             Assert.Equal("2", uploaded.GetValue("00040065/DeviceId/ARRAY/2BYTE"));
             Assert.Equal("21", uploaded.GetValue("00040065/DeviceId/ARRAY/7BYTE"));
             Assert.Equal("22", uploaded.GetValue("00040065/DeviceId/ARRAY/38BYTE"));
+        }
+
+        [Fact]
+        public void AttributesSharingANameAreWrittenEachWithItsIdAndReadBack()
+        {
+            Func<CIPObject> newObject = () => new CIPObject(4, 0x65, new CIPAttribute(3, "Data", new CIPArrayType("BYTE", 1, 1)), new CIPAttribute(4, "Data", new CIPArrayType("UINT", 2, 1)));
+            var written = newObject();
+            written.SetValue("00040065/Data/ARRAY/0BYTE", "7");
+            written.SetValue("00040065/Data/ARRAY/0UINT", "300");
+            var configuration = new DeviceConfiguration();
+            configuration.AddConfigObject(written);
+            new DeviceConfigXmlPersist(DeviceSimulator.SessionFilePath).WriteAllConfigObjects(configuration);
+
+            var read = newObject();
+            Assert.True(new DeviceConfigXmlPersist(DeviceSimulator.SessionFilePath).ReadConfigObjects(read));
+
+            Assert.Equal("7", read.GetValue("00040065/Data/ARRAY/0BYTE"));
+            Assert.Equal("300", read.GetValue("00040065/Data/ARRAY/0UINT"));
         }
 
         [Fact]
