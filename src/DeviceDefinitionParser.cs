@@ -143,9 +143,9 @@ namespace TELVEVIO.SWS.Device.DataManager
                 return false;
             }
 
-            // NoDevice is allowed only on relays that accept some device, since the earlier checks
+            // NONE is allowed only on relays that accept some device, since the earlier checks
             // return false otherwise.
-            if (deviceId == DeviceType.NoDevice)
+            if (deviceId == DeviceType.NONE)
             {
                 return true;
             }

@@ -83,8 +83,8 @@ namespace TELVEVIO.SWS.Device.DataManager
 
             // Relay entries sit at indexes 0 upward, below the device area that starts at 6.
             configDataObject.SetValue(string.Format("00040065/DeviceId/ARRAY/{0}BYTE", relay.Key - 1), ((int)relay.Value.RelayId).ToString());
-            // Only the new series stores guard link devices; other revisions get relay ids alone.
-            if (deviceData.Revision.Equals(Series.New))
+            // Only Series B stores guard link devices; other revisions get relay ids alone.
+            if (deviceData.Revision.Equals(Series.B))
             {
                 SetGuardLinkValue(deviceData, relay, configDataObject);
             }

@@ -50,7 +50,7 @@ namespace TELVEVIO.SWS.Device.DataManager
 
             // Relays with no device or added from the machine are not written; guard link elements
             // follow the slot elements under the same root.
-            var xe = new XElement(RootNodeName, relays.Where(s => !s.Value.RelayId.Equals(DeviceType.NoDevice) && !s.Value.IsAddedFromMachine).Select(s => new XElement("Slot_" + s.Key + "_Device_ID", (int)(s.Value.RelayId))), WriteGuradLinkDevices(relays));
+            var xe = new XElement(RootNodeName, relays.Where(s => !s.Value.RelayId.Equals(DeviceType.NONE) && !s.Value.IsAddedFromMachine).Select(s => new XElement("Slot_" + s.Key + "_Device_ID", (int)(s.Value.RelayId))), WriteGuradLinkDevices(relays));
             XmlDocument doc = new XmlDocument();
             doc.LoadXml(xe.ToString());
             var content = doc.InnerXml;
@@ -102,14 +102,14 @@ namespace TELVEVIO.SWS.Device.DataManager
                 int glIndex;
                 ConvertUtil.StringToNumber(Regex.Split(ele.Name.LocalName, @"\D+").Where(s => !string.IsNullOrEmpty(s)).ToArray()[0], out glIndex);
                 // Each position in the comma list is a device slot; empty positions are written as
-                // NoDevice.
+                // NONE.
                 var glDevices = ele.Value.Split(new char[] { ',' });
                 for (int i = 0; i < glDevices.Length; i++)
                 {
                     var device = glDevices[i];
                     if (string.IsNullOrWhiteSpace(device))
                     {
-                        device = ((int)DeviceType.NoDevice).ToString();
+                        device = ((int)DeviceType.NONE).ToString();
                     }
 
                     // glIndex is one-based here, as written by WriteGuradLinkDevices.
@@ -122,7 +122,7 @@ namespace TELVEVIO.SWS.Device.DataManager
         {
             List<XElement> newRelays = new List<XElement>();
 
-            foreach (var relay in relays.Where(r => !r.Value.RelayId.Equals(DeviceType.NoDevice)))
+            foreach (var relay in relays.Where(r => !r.Value.RelayId.Equals(DeviceType.NONE)))
             {
                 if (relay.Value.GuardLinks == null || relay.Value.GuardLinks.Count == 0)
                 {

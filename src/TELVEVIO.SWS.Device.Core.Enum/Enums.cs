@@ -25,8 +25,7 @@ namespace TELVEVIO.SWS.Device.Core.Enum
     public enum Series
     {
         A = 1,
-        B = 2,
-        New = B
+        B = 2
     }
 
     /// <summary>
@@ -63,7 +62,6 @@ namespace TELVEVIO.SWS.Device.Core.Enum
     public enum DeviceType
     {
         NONE = 0,
-        NoDevice = NONE,
         GUARD_LINK_INTERFACE = 5,
         SMART_HUB_INTERFACE = 6,
         UNKNOWN_RELAY = 10,
