@@ -1637,14 +1637,14 @@ namespace TELVEVIO.SWS.Device.DataManager
         public string GetConfigData()
         {
             Log(LogType.Info, ObjectEx.ToString(this, "GetConfigData"), "GetConfigData start, Revision={0}", (int)Revision);
-            StringBuilder temp = new StringBuilder();
+            StringBuilder data = new StringBuilder();
             // A fixed header is written before the packet bytes of the configuration snapshot.
-            temp.Append("<Data>8A 01 00 00 65 00 00 00 ");
+            data.Append("<Data>8A 01 00 00 65 00 00 00 ");
             string configData = ConvertUtil.ConvertBytesToHexString(PreConfigDataObject.ToPacket(), false);
-            temp.Append(configData);
-            temp.Append("</Data>");
-            Log(LogType.Info, ObjectEx.ToString(this, "GetConfigData"), "GetConfigData end, result={0}", temp.ToString());
-            return temp.ToString();
+            data.Append(configData);
+            data.Append("</Data>");
+            Log(LogType.Info, ObjectEx.ToString(this, "GetConfigData"), "GetConfigData end, result={0}", data.ToString());
+            return data.ToString();
         }
 
         /// <summary>
@@ -1700,18 +1700,18 @@ namespace TELVEVIO.SWS.Device.DataManager
             // FetchGlInputData.
             guardLinkIndex--;
             Log(LogType.Info, ObjectEx.ToString(this, "GetGuardLinkInputValue"), "GetGuardLinkInputValue {0} start", guardLinkIndex);
-            InputData? inputDataList = null;
+            InputData? inputData = null;
             // Input data exists only for Series B with a guard link connection. In all other cases
             // the result is null.
             if (Revision.Equals(Series.B))
             {
                 if (Connection.Equals(ConnectionAttr.GUARD_LINK_INTERFACE))
                 {
-                    inputDataList = FetchGlInputData(guardLinkIndex);
+                    inputData = FetchGlInputData(guardLinkIndex);
                 }
             }
             Log(LogType.Info, ObjectEx.ToString(this, "GetGuardLinkInputValue"), "GetGuardLinkInputValue is end");
-            return inputDataList;
+            return inputData;
         }
 
         /// <summary>
@@ -1918,16 +1918,16 @@ namespace TELVEVIO.SWS.Device.DataManager
             Relay relay = Relays[relayIndex];
             int glKey = (guardLinkIndex - 1) % 2;
             Dictionary<int, DeviceInfo> devices = relay.GuardLinks[glKey];
-            DeviceInfo obj = devices[deviceIndex];
+            DeviceInfo device = devices[deviceIndex];
             // An existing device at the target node is overwritten, not swapped. The source node
             // is removed after the copy, unless it is the target.
             if (devices.ContainsKey(targetIndex))
             {
-                devices[targetIndex] = obj;
+                devices[targetIndex] = device;
             }
             else
             {
-                devices.Add(targetIndex, obj);
+                devices.Add(targetIndex, device);
             }
             if (targetIndex != deviceIndex)
                 devices.Remove(deviceIndex);
@@ -1975,8 +1975,8 @@ namespace TELVEVIO.SWS.Device.DataManager
         /// </summary>
         /// <param name="relayIndex">Relay index</param>
         /// <param name="guardLinkIndex">Relay guardlink index</param>
-        /// <param name="deviceIdexes">Relay devices indexes</param>
-        private void VerifyDeviceIndex(int relayIndex, int guardLinkIndex, params int[] deviceIdexes)
+        /// <param name="deviceIndexes">Relay devices indexes</param>
+        private void VerifyDeviceIndex(int relayIndex, int guardLinkIndex, params int[] deviceIndexes)
         {
             try
             {
@@ -1986,7 +1986,7 @@ namespace TELVEVIO.SWS.Device.DataManager
                 if (guardLinkIndex < 1 || guardLinkIndex > 12)
                     throw new ArgumentOutOfRangeException(string.Format("Invalid Guard Link Index:{0}.", guardLinkIndex));
 
-                foreach (int deviceSlotIndex in deviceIdexes)
+                foreach (int deviceSlotIndex in deviceIndexes)
                 {
                     // Device nodes are 1-based, 1..32. Every extra index passed in is checked.
                     if (deviceSlotIndex < 1 || deviceSlotIndex > 32)
@@ -2069,13 +2069,13 @@ namespace TELVEVIO.SWS.Device.DataManager
             ConvertUtil.StringToNumber(relayId, out relayIdArg);
             return (DeviceType)relayIdArg;
         }
-        private static string CombineLog(string message)
+        private static string CombineLog(string typeName)
         {
             // Adds a separator between the caller name and the text. An empty or whitespace name
             // adds nothing.
-            if (!string.IsNullOrWhiteSpace(message))
+            if (!string.IsNullOrWhiteSpace(typeName))
             {
-                return message + " | ";
+                return typeName + " | ";
             }
             return string.Empty;
         }

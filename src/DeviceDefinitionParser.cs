@@ -13,7 +13,7 @@ namespace TELVEVIO.SWS.Device.DataManager
 {
     public class DeviceDefinitionParser
     {
-        #region Private Fileds
+        #region Private Fields
 
         private const string AvailableRelaysXPath = "./AvailableRelays";
         private static AvailableRelays _availableRelays;
@@ -34,11 +34,11 @@ namespace TELVEVIO.SWS.Device.DataManager
                 {
                     var element = XElement.Load(DeviceMetaData.PsXmlPath);
 
-                    var avaialbeRelaysEle = element.XPathSelectElement(AvailableRelaysXPath).ToString();
+                    var availableRelaysXml = element.XPathSelectElement(AvailableRelaysXPath).ToString();
 
                     // The element text is encoded as UTF-8, which the reader assumes without an XML
                     // declaration.
-                    using (var ms = new MemoryStream(Encoding.UTF8.GetBytes(avaialbeRelaysEle)))
+                    using (var ms = new MemoryStream(Encoding.UTF8.GetBytes(availableRelaysXml)))
                     {
                         using (var rs = System.Xml.XmlReader.Create(ms))
                         {

@@ -50,7 +50,7 @@ namespace TELVEVIO.SWS.Device.DataManager
 
             // Relays with no device or added from the machine are not written; guard link elements
             // follow the slot elements under the same root.
-            var xe = new XElement(RootNodeName, relays.Where(s => !s.Value.RelayId.Equals(DeviceType.NONE) && !s.Value.IsAddedFromMachine).Select(s => new XElement("Slot_" + s.Key + "_Device_ID", (int)(s.Value.RelayId))), WriteGuradLinkDevices(relays));
+            var xe = new XElement(RootNodeName, relays.Where(s => !s.Value.RelayId.Equals(DeviceType.NONE) && !s.Value.IsAddedFromMachine).Select(s => new XElement("Slot_" + s.Key + "_Device_ID", (int)(s.Value.RelayId))), WriteGuardLinkDevices(relays));
             XmlDocument doc = new XmlDocument();
             doc.LoadXml(xe.ToString());
             var content = doc.InnerXml;
@@ -112,15 +112,15 @@ namespace TELVEVIO.SWS.Device.DataManager
                         device = ((int)DeviceType.NONE).ToString();
                     }
 
-                    // glIndex is one-based here, as written by WriteGuradLinkDevices.
+                    // glIndex is one-based here, as written by WriteGuardLinkDevices.
                     configObject.SetValue(string.Format("00040065/DeviceId/ARRAY/{0}BYTE", Helper.CalculateFullNameIndex(glIndex, i + 1)), device);
                 }
             }
         }
 
-        private static List<XElement> WriteGuradLinkDevices(Dictionary<int, Relay> relays)
+        private static List<XElement> WriteGuardLinkDevices(Dictionary<int, Relay> relays)
         {
-            List<XElement> newRelays = new List<XElement>();
+            List<XElement> guardLinkElements = new List<XElement>();
 
             foreach (var relay in relays.Where(r => !r.Value.RelayId.Equals(DeviceType.NONE)))
             {
@@ -152,11 +152,11 @@ namespace TELVEVIO.SWS.Device.DataManager
 
                     // Global one-based link number: relay 1 gives 1 and 2, relay 2 gives 3 and 4,
                     // given zero-based link keys.
-                    newRelays.Add(new XElement("GuardLink_" + ((relay.Key - 1) * 2 + glDevice.Key + 1), devices));
+                    guardLinkElements.Add(new XElement("GuardLink_" + ((relay.Key - 1) * 2 + glDevice.Key + 1), devices));
                 }
             }
 
-            return newRelays;
+            return guardLinkElements;
         }
     }
 }

@@ -388,10 +388,10 @@ namespace TELVEVIO.SWS.Device.DataManager.Simulator
 			if (dataType is ICIPCompositeDataType)
 			{
 				parentElement.Add(new XElement(elementName));
-				ICIPCompositeDataType compositePar = dataType as ICIPCompositeDataType;
-				for (uint i = 0; i < compositePar.ElementsCount; i++)
+				ICIPCompositeDataType compositeType = dataType as ICIPCompositeDataType;
+				for (uint i = 0; i < compositeType.ElementsCount; i++)
 				{
-					ICIPDataType childType = compositePar.GetElement(i);
+					ICIPDataType childType = compositeType.GetElement(i);
 					// Last() targets the element just added, even when siblings share its name.
 					this.AddChildElement(parentElement.Elements(elementName).Last(), childType.Name, (int)i + 1, childType);
 				}
