@@ -1064,11 +1064,11 @@ namespace TELVEVIO.SWS.Device.DataManager
             // Ids 1..10 are handled as relays and every other id as a device on a guard link.
             if (0 < slotNumber.DeviceId && slotNumber.DeviceId < 11)
             {
-                SetRelay((int)slotNumber.RelaySlot, (DeviceType)(int)slotNumber.DeviceId);
+                SetRelay(slotNumber.RelaySlot, (DeviceType)slotNumber.DeviceId);
             }
             else
             {
-                SetDevice((int)slotNumber.RelaySlot, (int)slotNumber.GuardLinkIndex, (int)slotNumber.DeviceNode, (DeviceType)(int)slotNumber.DeviceId);
+                SetDevice(slotNumber.RelaySlot, slotNumber.GuardLinkIndex, slotNumber.DeviceNode, (DeviceType)slotNumber.DeviceId);
             }
         }
 
@@ -1082,11 +1082,11 @@ namespace TELVEVIO.SWS.Device.DataManager
             // item.
             if (0 < slotNumber.DeviceId && slotNumber.DeviceId < 11)
             {
-                SetRelay((int)slotNumber.RelaySlot, DeviceType.NONE);
+                SetRelay(slotNumber.RelaySlot, DeviceType.NONE);
             }
             else
             {
-                SetDevice((int)slotNumber.RelaySlot, (int)slotNumber.GuardLinkIndex, (int)slotNumber.DeviceNode, DeviceType.NONE);
+                SetDevice(slotNumber.RelaySlot, slotNumber.GuardLinkIndex, slotNumber.DeviceNode, DeviceType.NONE);
             }
         }
         /// <summary>
@@ -1102,7 +1102,7 @@ namespace TELVEVIO.SWS.Device.DataManager
             foreach (var relayDefInfo in DeviceDefinitionParser.AvailableRelays.Connection
                 .Where(m=>m.Value.Equals(((int)Connection).ToString()))
                 .Select(r => r.RelayDefinitions.Where(m => m.Enabled.ToUpper().Equals("TRUE")))
-                .First().ToList())
+                .First())
             {
                 // Add throws if two enabled definitions share a DeviceID.
                 availableRelays.Add((DeviceType)Convert.ToInt32(relayDefInfo.DeviceID), string.Format("{0,-10} \t {1, -10}", relayDefInfo.Name, relayDefInfo.CatalogNum));
@@ -1120,7 +1120,7 @@ namespace TELVEVIO.SWS.Device.DataManager
             foreach (var deviceDefInfo in DeviceDefinitionParser.AvailableRelays.Connection
                 .Where(m => m.Value.Equals(((int)Connection).ToString()))
                 .Select(r => r.RelayDefinitions.Where(m => m.Enabled.ToUpper().Equals("TRUE"))
-                .ToList()).First().Find(r => r.Devices.Exists(d => d.Enabled.ToUpper().Equals("TRUE"))).Devices.Where(d => d.Enabled.ToUpper().Equals("TRUE")).ToList())
+                .ToList()).First().Find(r => r.Devices.Exists(d => d.Enabled.ToUpper().Equals("TRUE"))).Devices.Where(d => d.Enabled.ToUpper().Equals("TRUE")))
             {
                 availableDevices.Add((DeviceType)Convert.ToInt32(deviceDefInfo.DeviceID), string.Format("{0,-10} \t {1, -10}", deviceDefInfo.Name, deviceDefInfo.CatalogNum));
             }
@@ -1361,7 +1361,7 @@ namespace TELVEVIO.SWS.Device.DataManager
 
             // Slots are returned sorted in ascending order. Free slots are 1..6 without a relay,
             // plus currentSlot.
-            return availableSlots.Select(a => a).ToArray();
+            return availableSlots.ToArray();
         }
 
         /// <summary>
@@ -1478,8 +1478,7 @@ namespace TELVEVIO.SWS.Device.DataManager
                 return false;
             }
 
-            string key = ActiveInputObjectKey;
-            IConfigObject configObject = DeviceConfiguration.GetConfigObject(key);
+            IConfigObject configObject = DeviceConfiguration.GetConfigObject(ActiveInputObjectKey);
             if (configObject == null) return false;
 
             var inputData = new InputData(configObject, relaySlot, glSlot);
@@ -1515,10 +1514,10 @@ namespace TELVEVIO.SWS.Device.DataManager
                         {
                             // Throws KeyNotFoundException if the relay has no list for this link
                             // key.
-                            if (Relays[relayIndex].GuardLinks[(int) (guardLinkIndex - 1)%2].ContainsKey(deviceIndex))
+                            if (Relays[relayIndex].GuardLinks[(guardLinkIndex - 1) % 2].ContainsKey(deviceIndex))
                             {
                                 return
-                                    Relays[relayIndex].GuardLinks[(int) (guardLinkIndex - 1)%2][deviceIndex].DeviceId;
+                                    Relays[relayIndex].GuardLinks[(guardLinkIndex - 1) % 2][deviceIndex].DeviceId;
                             }
                         }
                     }
@@ -1761,7 +1760,7 @@ namespace TELVEVIO.SWS.Device.DataManager
         public int[] GetSortedRelayIds()
         {
             // Slot order is kept, and ids are returned as integers without NONE entries.
-            return Relays.OrderBy(r => r.Key).ToDictionary(x => x.Key, x => x.Value).Where(relay => relay.Value.RelayId != DeviceType.NONE).Select(relay => (int)relay.Value.RelayId).ToArray();
+            return Relays.OrderBy(r => r.Key).Where(relay => relay.Value.RelayId != DeviceType.NONE).Select(relay => (int)relay.Value.RelayId).ToArray();
         }
 
         #region Private function

@@ -150,7 +150,7 @@ namespace TELVEVIO.SWS.Device.DataManager
                 return true;
             }
 
-            return model.Devices.Select(d => d.DeviceID).ToList().Contains(((int)deviceId).ToString());
+            return model.Devices.Select(d => d.DeviceID).Contains(((int)deviceId).ToString());
         }
         #endregion
     }

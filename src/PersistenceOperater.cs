@@ -75,28 +75,27 @@ namespace TELVEVIO.SWS.Device.DataManager
             // No resolver, so external entities in the saved text are not fetched.
             doc.XmlResolver = null;
             doc.LoadXml(RootElementStart + content + RootElementEnd);
-            content = doc.InnerXml;
-            return content;
+            return doc.InnerXml;
         }
 
         private static void ReadRelayData(XContainer xElement, IConfigObject configObject)
         {
             // The number in a name such as Slot_2_Device_ID is the one-based slot.
-            var slots = xElement.Elements().ToList().Where(x => x.Name.LocalName.Contains("Slot_"));
+            var slots = xElement.Elements().Where(x => x.Name.LocalName.Contains("Slot_"));
             foreach (var ele in slots)
             {
                 int slotNum;
                 // Splitting on non-digits keeps only the digit runs; the first one is the slot
                 // number.
                 var numArr = Regex.Split(ele.Name.LocalName, @"\D+").Where(s => !string.IsNullOrEmpty(s)).ToArray();
-                TELVEVIO.SWS.Device.Core.Utilities.ConvertUtil.StringToNumber(numArr[0], out slotNum);
+                ConvertUtil.StringToNumber(numArr[0], out slotNum);
                 configObject.SetValue(string.Format("00040065/DeviceId/ARRAY/{0}BYTE", slotNum - 1), ele.Value);
             }
         }
 
         private static void ReadGuardLink(XContainer xElement, IConfigObject configObject)
         {
-            var glSlots = xElement.Elements().ToList().Where(x => x.Name.LocalName.Contains("GuardLink_"));
+            var glSlots = xElement.Elements().Where(x => x.Name.LocalName.Contains("GuardLink_"));
             foreach (var ele in glSlots)
             {
                 int glIndex;

@@ -59,8 +59,7 @@ namespace TELVEVIO.SWS.Device.DataManager.Simulator
 				if (document_ != null) return document_;
 				if (this.PersistFileInfo.Exists)
 				{
-					if (document_ == null)
-						document_ = XDocument.Load(this.PersistFileInfo.FullName);
+					document_ = XDocument.Load(this.PersistFileInfo.FullName);
 				}
 				else
 				{
@@ -127,7 +126,7 @@ namespace TELVEVIO.SWS.Device.DataManager.Simulator
 				}
 				else
 				{
-					throw new InvalidDataException(string.Format("the variable configObject is null"));
+					throw new InvalidDataException("the variable configObject is null");
 				}
 			}
 			SaveDocument();
@@ -221,10 +220,9 @@ namespace TELVEVIO.SWS.Device.DataManager.Simulator
 					int id;
 					ConvertUtil.StringToNumber(
 						 cipIdentifiableElement.Attribute(IDAttribute).Value, out id);
-					var buffer = new List<byte>();
-					var dataBuffer = cipIdentifiableElement.Attribute(DataBufferElement).Value;
-					buffer.AddRange(ConvertUtil.ConvertStringToBytes(dataBuffer));
-					((ICIPElement)cipObject.GetInstanceAttribute(id)).SetBuffer(buffer.ToArray());
+					byte[] buffer = ConvertUtil.ConvertStringToBytes(
+						 cipIdentifiableElement.Attribute(DataBufferElement).Value);
+					((ICIPElement)cipObject.GetInstanceAttribute(id)).SetBuffer(buffer);
 				}
 			}
 		}
@@ -288,7 +286,7 @@ namespace TELVEVIO.SWS.Device.DataManager.Simulator
 			bool isCipFile = configObj is ICIPFile;
 			// Files become CIPFile elements, everything else CIPObject. An object that is neither
 			// keeps only its key and revision attributes.
-			element = configObj is ICIPFile ? new XElement(CIPFileElement) : new XElement(CIPObjectElement);
+			element = isCipFile ? new XElement(CIPFileElement) : new XElement(CIPObjectElement);
 
 			// Added before the attributes are set. A later failure therefore leaves a partial
 			// element in the cached document.

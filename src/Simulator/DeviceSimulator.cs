@@ -40,8 +40,7 @@ namespace TELVEVIO.SWS.Device.DataManager.Simulator
 			{
 				// Resolves to "<My Documents>\Studio 5000\Projects\<SimulatorFileName>" for the
 				// current user.
-				string path = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), @"Studio 5000\Projects"), SimulatorFileName);
-				return path;
+				return Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), @"Studio 5000\Projects"), SimulatorFileName);
 			}
 		}
 
