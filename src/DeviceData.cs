@@ -98,8 +98,7 @@ namespace TELVEVIO.SWS.Device.DataManager
         /// <returns>True - if success</returns>
         public bool Upload(string path="")
         {
-            bool result= Session.Upload(path);
-            if (result)
+            if (Session.Upload(path))
             {
                 Log(LogType.Info, ObjectEx.ToString(this, "Upload"), "Session.Uploaded");
                 // The session goes offline before Relays is rebuilt from the uploaded
@@ -1288,8 +1287,8 @@ namespace TELVEVIO.SWS.Device.DataManager
                 else
                 {
                     var guardLink = relay.GuardLinks[i];
-                    result.Add(guardLink.Count());
-                    Log(LogType.Info, ObjectEx.ToString(this, "GetGuardLinkSizes"), "GetGuardLinkSizes sizes={0}", guardLink.Count());
+                    result.Add(guardLink.Count);
+                    Log(LogType.Info, ObjectEx.ToString(this, "GetGuardLinkSizes"), "GetGuardLinkSizes sizes={0}", guardLink.Count);
                 }
             }
             return result;

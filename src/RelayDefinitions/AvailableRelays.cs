@@ -25,7 +25,7 @@ namespace TELVEVIO.SWS.Device.DataManager.RelayDefinitions
 	}
 
 	/// <summary>
-	/// Same shape as Connection, keyed by a Value attribute, but nothing shown here refers to it.
+	/// Same shape as Connection, keyed by a Value attribute, but nothing refers to it.
 	/// </summary>
 	public class MajorRev
 	{

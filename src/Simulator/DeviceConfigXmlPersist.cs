@@ -256,7 +256,7 @@ namespace TELVEVIO.SWS.Device.DataManager.Simulator
 					classCode == ConvertUtil.StringToUshort(el.Attribute(ClassCodeAttribute).Value) &&
 					instanceId == ConvertUtil.StringToUshort(el.Attribute(InstanceIdAttribute).Value)).ToArray();
 
-			int count = retList.Count();
+			int count = retList.Length;
 			// Zero matches returns null, one returns the element, and more than one is treated as
 			// a corrupt file and throws.
 			if (count == 1)
